@@ -619,7 +619,7 @@ namespace TELRAVIK.USI
         public int Open(string filename, string storeType, tUsiOpenMode openmode, string additionalParameters)
         {
             string param = "<filename";
-            if (openmode == TELRAVIK.USI.tUsiOpenMode.eUSI_OPENREADONLY)
+            if (openmode == TELRAVIK.USI.tUsiOpenMode.eUSI_OPENMODE_READONLY)
             { param += " readonly=\"yes\""; }
             param += ">" + filename.Replace("&", "&amp;").Replace("<", "&lt;") + "</filename>" + additionalParameters;
 

@@ -172,6 +172,18 @@ namespace TELRAVIK.USI
 		eUSI_OPENMODE_READONLY = 0
 	}
 
+	public enum tUsiMatrixPart
+	{
+		eUSI_MATRIXPART_CVALUES = 1
+	}
+
+	public enum tUsiEnvironmentProfile
+	{
+		eUSI_PROFILE_HEADER = 0x1,
+		eUSI_PROFILE_DATA = 0x2,
+		eUSI_PROFILESTORESUPPORT_ALL = 0x100
+	}
+
 	[StructLayout(LayoutKind.Sequential, Pack=4)]
 	public struct DataStore
 	{
