@@ -56,6 +56,7 @@ namespace TELRAVIK.USI
                     TELRAVIK.USI.Api.usiRelease(key.Value);
                 }
                 keys_.Clear();
+                environment_ = 0;
                 alreadyOpen_ = false;
             }
         }
