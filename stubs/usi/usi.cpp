@@ -381,8 +381,9 @@ static Store* find(void* node, void* path, St* st, Found& f)
     if (is(node, kStore)) s = (Store*)node;
     else if (Inst* x = as<Inst>(node, kInst, st)) { s = x->store; cur.push_back(x); }
     std::string p = text(path, st);
-    if (s && is(path, kString)) f = walk(s, cur, p);
-    return s && is(path, kString) ? s : nullptr;
+    if (!s || !is(path, kString)) return nullptr;
+    f = walk(s, cur, p);
+    return s;
 }
 static Inst* firstInst(void* node, void* path, St* st, Found& f)
 {
@@ -646,13 +647,14 @@ void usiInstanceDeleteInstance(void* p, St* st)
 void* usiMatrixGetBulk(void* m, void* channel, St* st)
 {
     Inst* x = as<Matrix>(m, kMatrix, st) ? as<Inst>(channel, kInst, st) : nullptr;
+    if (!x) return nullptr;
     for (const char* relation : {"local_columns", "values"})
     {
         Attr* a = x ? x->attr(relation) : nullptr;
         x = a && a->type == eInstanceUsi && !a->targets.empty() ? a->targets[0] : nullptr;
     }
     Attr* v = x ? x->attr("values") : nullptr;
-    if (!v && is(m, kMatrix) && is(channel, kInst)) *st = eUSI_MATRIX_IS_NOT_A_MEASUREMENT;
+    if (!v) *st = eUSI_MATRIX_IS_NOT_A_MEASUREMENT;
     return v ? newBulk(*v, x->store->env) : nullptr;
 }
 
@@ -718,9 +720,10 @@ int usiEntityGetAttributeType(void* p, void* name, St* st)
 {
     Entity* e = as<Entity>(p, kEntity, st);
     std::string n = text(name, st);
-    for (auto& a : e ? e->attrs : std::vector<std::pair<std::string, int>>())
+    if (!e) return eNoTypeUsi;
+    for (auto& a : e->attrs)
         if (a.first == n) return a.second;
-    if (e) *st = eUSI_ATTRIBUTE_DOES_NOT_EXIST;
+    *st = eUSI_ATTRIBUTE_DOES_NOT_EXIST;
     return eNoTypeUsi;
 }
 
