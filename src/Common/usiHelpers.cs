@@ -67,10 +67,6 @@ namespace TELRAVIK.USI
         {
             tUsiStatus s = tUsiStatus.eUSI_SUCCESS;
             Api.usiStringFree(this.str, ref s);
-            if (s != tUsiStatus.eUSI_SUCCESS)
-            {
-                throw new ApplicationException("usiStringFree failed.");
-            }            
         }
     }
 

@@ -554,6 +554,10 @@ namespace TELRAVIK.USI
             Api.usiRelease(names);
             Api.usiRelease(pluginMgr);
             TELRAVIK.USI.Api.usiStringFree(targetPath, ref stat);
+            if (stat != TELRAVIK.USI.tUsiStatus.eUSI_SUCCESS)
+            {
+                throw new System.ApplicationException("Usi: Unable to export DataPlugins!");
+            }
         }
         #endregion
 
@@ -1079,7 +1083,7 @@ namespace TELRAVIK.USI
                 {
                     case TELRAVIK.USI.tUsiType.eInt8Usi:
                         {
-                            ArrayToObject_<byte>(Api.usiContainerGetArrayInt8 (src, ref stat), size, ref target);
+                            ArrayToObject_<System.SByte>(Api.usiContainerGetArrayInt8 (src, ref stat), size, ref target);
                             break;
                         }
                     case TELRAVIK.USI.tUsiType.eInt16Usi:

@@ -112,6 +112,7 @@ namespace TELRAVIK.USI.Tests
                 var param = XDocument.Parse((string)storetypes[0].Element("easypluginparam"));
                 long exported = long.Parse(param.Root.Elements().Single(e => e.Name.LocalName == "lastexporttime").Value);
                 Assert.InRange(exported, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                Assert.Throws<ApplicationException>(() => tdm.ExportDataPlugins(Path.Combine(target, "x.xml"), new[] { "TDM" }, 0, 0));
             }
             finally
             {
