@@ -276,8 +276,8 @@ namespace TELRAVIK.USI
                 using (USIPtr config = new USIPtr(getConfigStore()))
                 {
                     TELRAVIK.USI.tUsiStatus stat = TELRAVIK.USI.tUsiStatus.eUSI_SUCCESS;
-                    USIString definitonContainerNameString = new USIString("storedefinitions");
-                    using (USIPtr definition = new USIPtr(TELRAVIK.USI.Api.usiInstanceCreateChild(dataPlugin.ptr(), definitonContainerNameString.ptr(), ref stat)))
+                    USIString definitionContainerNameString = new USIString("storedefinitions");
+                    using (USIPtr definition = new USIPtr(TELRAVIK.USI.Api.usiInstanceCreateChild(dataPlugin.ptr(), definitionContainerNameString.ptr(), ref stat)))
                     {
                         USIString nameNameString = new USIString("name");
                         USIString nameValueString = new USIString(name);
@@ -325,8 +325,8 @@ namespace TELRAVIK.USI
             using (USIPtr workingDataPluginInstance = new USIPtr(getDataPluginInstance(name)))
             {
                 USIString filterContainerNameString = new USIString("filefilters");
-                USIString fileterContainerAccesString = new USIString("filefilters(userdefined='1')");
-                using (USIPtr filterContainerInstance = new USIPtr(Api.usiNodeGetValue(workingDataPluginInstance.ptr(), fileterContainerAccesString.ptr(), ref stat)))
+                USIString filterContainerAccessString = new USIString("filefilters(userdefined='1')");
+                using (USIPtr filterContainerInstance = new USIPtr(Api.usiNodeGetValue(workingDataPluginInstance.ptr(), filterContainerAccessString.ptr(), ref stat)))
                 using (USIPtr filterContainerInstList = new USIPtr(Api.usiContainerGetInstList(filterContainerInstance.ptr(), ref stat)))
                 using (USIPtr config = new USIPtr(getConfigStore()))
                 {
@@ -964,13 +964,13 @@ namespace TELRAVIK.USI
             return element;
         }
 
-        private static void ArrayToObject_<T> (System.IntPtr arrray, UInt32 size, ref Object target)
+        private static void ArrayToObject_<T> (System.IntPtr array, UInt32 size, ref Object target)
         {
             T[] values = new T[0];
             System.Array.Resize (ref values, (int) size);
             for(UInt32 loop = 0; loop < size; loop++)
             {
-                T value = (T) Marshal.PtrToStructure((System.IntPtr) ((Int64) arrray + loop * Marshal.SizeOf (typeof (T))), typeof (T));
+                T value = (T) Marshal.PtrToStructure((System.IntPtr) ((Int64) array + loop * Marshal.SizeOf (typeof (T))), typeof (T));
                 values [loop] = value;
             }
             target = values;
